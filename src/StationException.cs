@@ -1,0 +1,16 @@
+using System;
+using System.IO.Ports;
+using System.Drawing.Imaging;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+using libzkfpcsharp;
+
+internal sealed class StationException : Exception {
+    /// <summary>
+    /// Null unless the caller passes a code to the constructor.
+    /// </summary>
+    public readonly string Code;
+    public StationException(string message, string code = null) : base(message) {
+        Code = code;
+    }
+}
