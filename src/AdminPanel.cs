@@ -70,6 +70,7 @@ internal sealed class AdminPanel : Form
         };
         AddButton(buttons, "Reload", Action.Reload);
         AddButton(buttons, "Computer setup", Action.Setup);
+        AddButton(buttons, KioskApp.FullScreen ? "Window mode" : "Full screen", Action.Window);
         root.Controls.Add(buttons);
 
         var exit = new Button {

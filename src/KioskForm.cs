@@ -40,8 +40,7 @@ internal sealed class KioskForm : Form {
     Text = "TalveRel";
     Icon = KioskApp.AppIcon();
     BackColor = System.Drawing.ColorTranslator.FromHtml("#f4faff");
-    FormBorderStyle = FormBorderStyle.Sizable;
-    WindowState = FormWindowState.Maximized;
+    ApplyWindowMode();
     StartPosition = FormStartPosition.CenterScreen;
     MinimumSize = new System.Drawing.Size(800, 560);
     KeyPreview = true;
@@ -200,10 +199,21 @@ internal sealed class KioskForm : Form {
         case AdminPanel.Action.Setup:
           if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("https://timecard.clinic.example/?setup=1");
           break;
+        case AdminPanel.Action.Window: KioskApp.FullScreen = !KioskApp.FullScreen; ApplyWindowMode(); break;
         case AdminPanel.Action.Exit: Leave(0); break;
         default: break;
       }
     }
+  }
+
+  /// <summary>
+  /// Full screen is a borderless maximized window; window mode is a sizable maximized one. The
+  /// window is restored first so that maximizing again fits the new border.
+  /// </summary>
+  void ApplyWindowMode() {
+    WindowState = FormWindowState.Normal;
+    FormBorderStyle = KioskApp.FullScreen ? FormBorderStyle.None : FormBorderStyle.Sizable;
+    WindowState = FormWindowState.Maximized;
   }
 
   /// <summary>
