@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -22,13 +21,6 @@ public class KioskTests
     }
 
     static int Count(string text, string part) { return text.Split(new[] { part }, StringSplitOptions.None).Length - 1; }
-
-    static bool WaitFor(Func<bool> done, int seconds)
-    {
-        for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; Thread.Sleep(200))
-            if (done()) return true;
-        return done();
-    }
 
     /// <summary>Every TalveRel kiosk started from this folder (Mono names them all mono-sgen).</summary>
     static int[] Kiosks()
@@ -55,7 +47,7 @@ public class KioskTests
         using (var box = new Sandbox())
         using (var kiosk = Start("")) {
             try {
-                Assert.True(WaitFor(() => Count(Log(box), "Page did not load") >= 2, 30), Log(box));
+                Assert.True(Sandbox.WaitFor(() => Count(Log(box), "Page did not load") >= 2, 30), Log(box));
                 var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:47615/status");
                 request.Headers["Origin"] = Bridge.Trusted;
                 var refused = Assert.Throws<System.Net.WebException>(() => request.GetResponse());
@@ -70,9 +62,9 @@ public class KioskTests
         using (var box = new Sandbox())
         using (var guard = Start("--guard")) {
             try {
-                Assert.True(WaitFor(() => Kiosks().Length == 1 && Log(box).Contains("Starting"), 20), Log(box));
+                Assert.True(Sandbox.WaitFor(() => Kiosks().Length == 1 && Log(box).Contains("Starting"), 20), Log(box));
                 Process.GetProcessById(Kiosks()[0]).Kill();
-                Assert.True(WaitFor(() => Count(Log(box), "Starting") == 2, 20), Log(box));
+                Assert.True(Sandbox.WaitFor(() => Count(Log(box), "Starting") == 2, 20), Log(box));
                 Assert.Contains("; reopening.", Log(box));
             } finally {
                 guard.Kill();

@@ -64,9 +64,7 @@ public class SetupTests
         using (var key = Registry.CurrentUser.CreateSubKey(RemoveKey)) key.SetValue("DisplayName", "TalveRel");
         Assert.Equal(0, Installer.Run(() => Installer.Uninstall(mode)));
         Assert.Null(Registry.CurrentUser.OpenSubKey(RemoveKey));
-        for (int wait = 0; wait < 50 && Directory.Exists(Path.Combine(KioskApp.AppRoot, "App")); wait++)
-            System.Threading.Thread.Sleep(200);
-        Assert.False(Directory.Exists(Path.Combine(KioskApp.AppRoot, "App")));
+        Assert.True(Sandbox.WaitFor(() => !Directory.Exists(Path.Combine(KioskApp.AppRoot, "App")), 10));
     }
 
     [Fact]
@@ -84,9 +82,7 @@ public class SetupTests
         using (var box = new Sandbox()) {
             string before = Identity();
             Uninstall("--erase");
-            for (int wait = 0; wait < 25 && Directory.Exists(KioskApp.StationRoot); wait++)
-                System.Threading.Thread.Sleep(200);
-            Assert.False(Directory.Exists(KioskApp.StationRoot));
+            Assert.True(Sandbox.WaitFor(() => !Directory.Exists(KioskApp.StationRoot), 5));
             Assert.NotEqual(before, Identity());
         }
     }

@@ -35,6 +35,14 @@ class Sandbox : IDisposable
 
     public void Lift() { File.Delete(Print); }
 
+    /// <summary>Polls every 200 ms until done answers true or the seconds run out.</summary>
+    public static bool WaitFor(Func<bool> done, int seconds)
+    {
+        for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(200))
+            if (done()) return true;
+        return done();
+    }
+
     public virtual void Dispose()
     {
         try { Directory.Delete(Folder, true); } catch (Exception) { }
