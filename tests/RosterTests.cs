@@ -106,6 +106,30 @@ public class RosterTests
     }
 
     [Fact]
+    public void ARosterThatFailsToLoadIsReadAgainNotKeptHalfLoaded()
+    {
+        using (var bridge = new Bridge()) {
+            bridge.Pair();
+            string employee = Guid.NewGuid().ToString(), version = bridge.Version;
+            Dictionary<string, string> body;
+            Package(bridge, employee, "1", out body);
+            bridge.Ok("/roster-import", body);
+            string unreadable = Path.Combine(bridge.Folder, "station.dpapi.staff-" + version, Guid.NewGuid() + ".dpapi");
+            File.WriteAllBytes(unreadable, new byte[300]);
+            // Pairing elsewhere and back makes the station read this pairing's roster folder again.
+            bridge.Version = Guid.NewGuid().ToString();
+            bridge.Pair();
+            Assert.Contains("No fingerprints", bridge.Refused("/match", new { ticket = bridge.Mint(bridge.Claims("punch")) }));
+            bridge.Version = version;
+            bridge.Pair();
+            bridge.Place("index");
+            for (int call = 0; call < 2; call++) Assert.Equal(500, bridge.Call("/match", new { ticket = bridge.Mint(bridge.Claims("punch")) }).Item1);
+            File.Delete(unreadable);
+            Assert.Equal(employee, bridge.Ok("/match", new { ticket = bridge.Mint(bridge.Claims("punch")) })["employee"]);
+        }
+    }
+
+    [Fact]
     public void CaptureRefusesAnotherBrokerAReusedPermitAndAWrongVerifyingPrint()
     {
         using (var bridge = new Bridge()) {
