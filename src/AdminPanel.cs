@@ -6,8 +6,6 @@ using System.Security.Principal;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 // ---------------------------------------------------------------------------
 // Administrator panel, opened from the kiosk with Ctrl+Shift+F12. It shows

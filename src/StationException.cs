@@ -1,9 +1,4 @@
 using System;
-using System.IO.Ports;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using libzkfpcsharp;
 
 internal sealed class StationException : Exception {
     /// <summary>
