@@ -23,10 +23,10 @@ internal sealed class KioskForm : Form {
   readonly System.Windows.Forms.Timer retryTimer;
   bool leaving;
   /// <summary>
-  /// Stays 4 unless Leave sets another code; the admin Exit choice gives 0 and a browser process
-  /// exit gives 4.
+  /// Stays ExitRestart unless Quit sets another code; the admin Exit choice gives ExitByAdmin and a
+  /// browser process exit gives ExitRestart.
   /// </summary>
-  internal int ExitCode = 4;
+  internal int ExitCode = KioskApp.ExitRestart;
 
   [System.Runtime.InteropServices.DllImport("user32.dll")]
   static extern bool RegisterHotKey(IntPtr hWnd, int id, uint modifiers, uint key);
@@ -77,7 +77,7 @@ internal sealed class KioskForm : Form {
 
     FormClosing += delegate(object sender, FormClosingEventArgs e) {
       // Only a user close (title bar, Alt+F4) is cancelled; Windows shutdown and other close
-      // reasons still go through, and Leave sets the flag first so its own Close passes.
+      // reasons still go through, and Quit sets the flag first so its own Close passes.
       if (!leaving && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
     };
     Load += async delegate { await StartBrowser(); };
@@ -120,30 +120,30 @@ internal sealed class KioskForm : Form {
       return;
     }
     CoreWebView2 core = web.CoreWebView2;
-    CoreWebView2Settings s = core.Settings;
-    s.UserAgent = s.UserAgent + " TalveRelApp/2.0.3";
-    s.AreDevToolsEnabled = false;
-    s.AreDefaultContextMenusEnabled = false;
-    s.IsStatusBarEnabled = false;
-    s.IsZoomControlEnabled = false;
-    s.IsPasswordAutosaveEnabled = false;
-    s.IsGeneralAutofillEnabled = false;
-    s.AreHostObjectsAllowed = false;
+    CoreWebView2Settings settings = core.Settings;
+    settings.UserAgent = settings.UserAgent + " TalveRelApp/" + KioskApp.Version;
+    settings.AreDevToolsEnabled = false;
+    settings.AreDefaultContextMenusEnabled = false;
+    settings.IsStatusBarEnabled = false;
+    settings.IsZoomControlEnabled = false;
+    settings.IsPasswordAutosaveEnabled = false;
+    settings.IsGeneralAutofillEnabled = false;
+    settings.AreHostObjectsAllowed = false;
     // Runs in every page before the site's own code: identifies the kiosk to the page and
     // marks the document with the app-shell class.
     await core.AddScriptToExecuteOnDocumentCreatedAsync("(function(){try{Object.defineProperty(window,'talveRelApp',{value:true});}catch(e){}var mark=function(){var d=document.documentElement;if(d)d.classList.add('app-shell');};mark();document.addEventListener('readystatechange',mark);})();");
-    core.NavigationStarting += delegate(object s2, CoreWebView2NavigationStartingEventArgs e) {
+    core.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
       if (!KioskApp.IsTrusted(e.Uri)) { e.Cancel = true; KioskApp.Log("Blocked navigation to " + e.Uri); }
     };
-    core.FrameNavigationStarting += delegate(object s2, CoreWebView2NavigationStartingEventArgs e) {
+    core.FrameNavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
       // Frames may also load Google Maps pages; top-level navigation gets no such exception.
       if (!KioskApp.IsTrusted(e.Uri) && !e.Uri.StartsWith("https://www.google.com/maps", StringComparison.OrdinalIgnoreCase)) e.Cancel = true;
     };
     // Pop-ups never open a second window: trusted targets load in this view and others are
     // dropped.
-    core.NewWindowRequested += delegate(object s2, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; if (KioskApp.IsTrusted(e.Uri)) core.Navigate(e.Uri); };
-    core.DownloadStarting += delegate(object s2, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; };
-    core.PermissionRequested += delegate(object s2, CoreWebView2PermissionRequestedEventArgs e) {
+    core.NewWindowRequested += delegate(object sender, CoreWebView2NewWindowRequestedEventArgs e) { e.Handled = true; if (KioskApp.IsTrusted(e.Uri)) core.Navigate(e.Uri); };
+    core.DownloadStarting += delegate(object sender, CoreWebView2DownloadStartingEventArgs e) { e.Cancel = true; };
+    core.PermissionRequested += delegate(object sender, CoreWebView2PermissionRequestedEventArgs e) {
       bool trusted = KioskApp.IsTrusted(e.Uri);
       bool risky = e.PermissionKind == CoreWebView2PermissionKind.Camera
                 || e.PermissionKind == CoreWebView2PermissionKind.Microphone
@@ -152,7 +152,7 @@ internal sealed class KioskForm : Form {
       // granted only to trusted pages.
       e.State = trusted && !risky ? CoreWebView2PermissionState.Allow : CoreWebView2PermissionState.Deny;
     };
-    core.NavigationCompleted += delegate(object s2, CoreWebView2NavigationCompletedEventArgs e) {
+    core.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
       if (e.IsSuccess) { HideCover(); return; }
       // A navigation cancelled by NavigationStarting, or replaced by a newer Navigate, reports
       // OperationCanceled; ignoring it keeps a blocked link from raising the offline cover.
@@ -160,15 +160,15 @@ internal sealed class KioskForm : Form {
       KioskApp.Log("Page did not load: " + e.WebErrorStatus);
       ShowCover("No connection to the Dalrenor server", "Check the internet connection. Time Card tries again every 10 seconds.", true);
     };
-    core.ProcessFailed += delegate(object s2, CoreWebView2ProcessFailedEventArgs e) {
+    core.ProcessFailed += delegate(object sender, CoreWebView2ProcessFailedEventArgs e) {
       KioskApp.Log("Browser process failed: " + e.ProcessFailedKind);
       // Once the browser process has exited this WebView2 cannot be used again, so the form
       // closes; other failures just reload the page.
-      if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited) Leave(4); else Retry();
+      if (e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited) Quit(KioskApp.ExitRestart); else Retry();
     };
     // A scanner error only gets logged; Time Card still opens.
     if (bridgeError != null) KioskApp.Log("Opening without the scanner connection.");
-    core.Navigate("https://timecard.clinic.example/");
+    core.Navigate(KioskApp.Home);
   }
 
   void ShowCover(string title, string text, bool retry) {
@@ -186,7 +186,7 @@ internal sealed class KioskForm : Form {
     // the tray reload do nothing before that or after a start failure.
     if (web.CoreWebView2 == null) return;
     coverText.Text = "Connecting to the Dalrenor server…";
-    web.CoreWebView2.Navigate("https://timecard.clinic.example/");
+    web.CoreWebView2.Navigate(KioskApp.Home);
   }
 
   void ShowAdmin() {
@@ -197,10 +197,10 @@ internal sealed class KioskForm : Form {
       switch (panel.Choice) {
         case AdminPanel.Action.Reload: Retry(); break;
         case AdminPanel.Action.Setup:
-          if (web.CoreWebView2 != null) web.CoreWebView2.Navigate("https://timecard.clinic.example/?setup=1");
+          if (web.CoreWebView2 != null) web.CoreWebView2.Navigate(KioskApp.Home + "?setup=1");
           break;
         case AdminPanel.Action.Window: KioskApp.FullScreen = !KioskApp.FullScreen; ApplyWindowMode(); break;
-        case AdminPanel.Action.Exit: Leave(0); break;
+        case AdminPanel.Action.Exit: Quit(KioskApp.ExitByAdmin); break;
         default: break;
       }
     }
@@ -219,7 +219,7 @@ internal sealed class KioskForm : Form {
   /// <summary>
   /// The flag must be set before Close, or the FormClosing handler above would cancel this close.
   /// </summary>
-  void Leave(int code) { ExitCode = code; leaving = true; Close(); }
+  void Quit(int code) { ExitCode = code; leaving = true; Close(); }
 
   protected override void Dispose(bool disposing) {
     if (disposing) {
