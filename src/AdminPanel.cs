@@ -36,7 +36,7 @@ internal sealed class AdminPanel : Form
             Font = new Font("Segoe UI Semibold", 16f),
             ForeColor = ColorTranslator.FromHtml("#24445b") });
         root.Controls.Add(new Label { AutoSize = true,
-            Text = "Version 2.0.3 · " + Environment.MachineName,
+            Text = "Version " + KioskApp.Version + " · " + Environment.MachineName,
             ForeColor = ColorTranslator.FromHtml("#546b7e"),
             Margin = new Padding(3, 0, 3, 16) });
 
@@ -180,7 +180,7 @@ internal static class Installer
         string target = Path.Combine(KioskApp.AppRoot, "App");
         string executable = Path.Combine(target, Path.GetFileName(Application.ExecutablePath));
         string process = Path.GetFileNameWithoutExtension(executable);
-        KioskApp.Log("Setup of version 2.0.3 started from " + source);
+        KioskApp.Log("Setup of version " + KioskApp.Version + " started from " + source);
         // The package is checked before any running copy is stopped, so an incomplete extract
         // leaves the installed app running.
         if (!File.Exists(Path.Combine(source, "Driver", "zkusbdevices.inf")) ||
@@ -254,7 +254,7 @@ internal static class Installer
         Shortcut(Environment.SpecialFolder.DesktopDirectory, "TalveRel", executable, "--guard");
         Shortcut(Environment.SpecialFolder.Programs, RemoveName, executable, "--uninstall");
         Register(target, executable);
-        KioskApp.Log("Installed version 2.0.3 to " + target + ".");
+        KioskApp.Log("Installed version " + KioskApp.Version + " to " + target + ".");
         // The new copy is started only after the shortcuts and registry entries are in place.
         Process.Start(new ProcessStartInfo(executable, "--guard") { UseShellExecute = true });
         // Exactly 1 is tested first. Other codes are read as flags: 2 for the local connection and
@@ -285,7 +285,7 @@ internal static class Installer
             using (var remove = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RemoveKey))
             {
                 remove.SetValue("DisplayName", "TalveRel");
-                remove.SetValue("DisplayVersion", "2.0.3");
+                remove.SetValue("DisplayVersion", KioskApp.Version);
                 remove.SetValue("Publisher", "Dalrenor Dental Care");
                 remove.SetValue("DisplayIcon", Path.Combine(target, "app.ico"));
                 remove.SetValue("InstallLocation", target);
@@ -326,7 +326,7 @@ internal static class Installer
             if (fate == DialogResult.Cancel) return;
             erase = fate == DialogResult.No;
         }
-        // Only an Dalrenor\Time Card folder under the local app data folder
+        // Only a Dalrenor\Time Card folder under the local app data folder
         // may be deleted.
         string localData = KioskApp.LocalData;
         string appRoot = KioskApp.AppRoot;
@@ -338,7 +338,7 @@ internal static class Installer
             || !appRoot.StartsWith(localData, StringComparison.OrdinalIgnoreCase)
             || !appRoot.EndsWith(Path.Combine("Dalrenor", "Time Card"), StringComparison.OrdinalIgnoreCase))
             throw new StationException("The Time Card folder could not be confirmed, so nothing was removed.", null);
-        KioskApp.Log("Removing version 2.0.3" + (erase ? " and erasing" : " but keeping") + " this computer's approval and thumbprints.");
+        KioskApp.Log("Removing version " + KioskApp.Version + (erase ? " and erasing" : " but keeping") + " this computer's approval and thumbprints.");
         // StopRunning skips its own process, so the uninstaller survives the stop below even
         // though it has the same name.
         string process = Path.GetFileNameWithoutExtension(Application.ExecutablePath);
