@@ -35,7 +35,7 @@ internal static class Companion
             HttpListenerContext context;
             try { context = await listener.GetContextAsync().ConfigureAwait(false); }
             catch (Exception) when (!listener.IsListening) { return; }
-            var answer = Task.Run(() => Answer(context, station));
+            _ = Task.Run(() => Answer(context, station));
         }
     }
 

@@ -179,7 +179,7 @@ internal static class KioskApp
         catch (HttpListenerException) {
             Installer.StopOldScanner();
             // Gives the port time to be released. A second failure propagates to RunKiosk.
-            System.Threading.Thread.Sleep(800);
+            Thread.Sleep(800);
             return Companion.Listen();
         }
     }
